@@ -54,19 +54,7 @@ public class JobTests : World
     public void HeavyHitRaisesTheEventWithItsDamage()
     {
         Host.LoadLevel("Level 1-1");
-        int raised = 0;
-        Action<int> listener = damage => raised = damage;
-        PlayerDamageEvents.OnHeavyDamageTaken += listener;
-        try
-        {
-            Player.GetHurt(50, false, false);
-        }
-        finally
-        {
-            PlayerDamageEvents.OnHeavyDamageTaken -= listener;
-        }
-
-        Assert.Equal(50, raised);
+        Assert.Equal(new[] { 50 }, HeavyHitsDuring(() => Player.GetHurt(50, false, false)));
         Assert.Equal(50, Player.hp);
     }
 

@@ -32,19 +32,7 @@ public class RuleTests : World
             case "player dead": Player.dead = true; break;
             case "invincible on layer 15": Player.gameObject.layer = 15; invincible = true; break;
         }
-        int raised = 0;
-        Action<int> listener = d => raised++;
-        PlayerDamageEvents.OnHeavyDamageTaken += listener;
-        try
-        {
-            Player.GetHurt(damage, invincible, false);
-        }
-        finally
-        {
-            PlayerDamageEvents.OnHeavyDamageTaken -= listener;
-        }
-
-        Assert.Equal(0, raised);
+        Assert.Empty(HeavyHitsDuring(() => Player.GetHurt(damage, invincible, false)));
         Assert.False(DeathEffect);
     }
 

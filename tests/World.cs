@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BetterHud;
@@ -49,6 +50,23 @@ public abstract class World : IDisposable
     protected static float Bar(RectTransform frame, string path) => ((RectTransform)frame.Find(path)).anchorMax.y;
 
     protected static Color BarColour(RectTransform frame) => frame.Find("LeftBorder/LeftFiller").GetComponent<Image>().color;
+
+    /// <summary>The damages that PlayerDamageEvents raises while the hit runs.</summary>
+    protected static List<int> HeavyHitsDuring(Action hit)
+    {
+        List<int> raised = new List<int>();
+        Action<int> listener = raised.Add;
+        PlayerDamageEvents.OnHeavyDamageTaken += listener;
+        try
+        {
+            hit();
+        }
+        finally
+        {
+            PlayerDamageEvents.OnHeavyDamageTaken -= listener;
+        }
+        return raised;
+    }
 
     protected static float Sharpness => Shader.GetGlobalFloat("_Sharpness");
 

@@ -53,9 +53,9 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
+            GameObject source = original as GameObject;
             if (source == null)
-                throw new ArgumentException("The Object you want to instantiate is null.");
+                throw new ArgumentException("Only a GameObject can be instantiated here.");
 
             GameObject copy = CopyTree(source);
             copy.name = source.name + "(Clone)";
@@ -64,10 +64,7 @@ namespace UnityEngine
                 copy.transform.SetParent(parent, false);
             else
                 copy.RefreshTree();
-
-            if (original is GameObject)
-                return copy as T;
-            return copy.GetComponent(original.GetType()) as T;
+            return copy as T;
         }
 
         internal Object CloneObject()
@@ -158,8 +155,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
 
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
 
