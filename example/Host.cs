@@ -112,8 +112,8 @@ public static class Host
 
         switch (words[0])
         {
-            case "load" when words.Length == 2:
-                LoadLevel(words[1]);
+            case "load" when words.Length >= 2:
+                LoadLevel(string.Join(" ", words.Skip(1)));
                 return true;
             case "enemy" when Numbers(1, 4):
                 SpawnEnemy(words[1], numbers[1], new Vector3(numbers[2], numbers[3], numbers[4]));
