@@ -347,7 +347,6 @@ namespace BetterHud
             Enemy enemyComponent =
                 enemy.GetComponent<Enemy>();
 
-            // ⭐ NY FILTER
             if (enemyComponent == null)
             {
                 Debug.LogWarning(
