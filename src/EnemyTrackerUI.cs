@@ -385,8 +385,8 @@ namespace BetterHud
 
 				if (ppWidth > 0 && ppHeight > 0)
 				{
-					screenPoint.x *= (float)Screen.width / (float)ppWidth;
-					screenPoint.y *= (float)Screen.height / (float)ppHeight;
+					screenPoint.x *= (float)Screen.width / ppWidth;
+					screenPoint.y *= (float)Screen.height / ppHeight;
 				}
 			}
 		}
