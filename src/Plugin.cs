@@ -376,11 +376,9 @@ namespace BetterHud
                 return;
             }
 
-            StarterPanelConfig config;
-            if (!TryLoadStarterConfig(out config)) return;
+            if (!TryLoadStarterConfig(out StarterPanelConfig config)) return;
 
-            string selectedText;
-            if (TrySelectText(config, out selectedText))
+            if (TrySelectText(config, out string selectedText))
             {
                 _starterPanelText.text = selectedText;
 
@@ -426,11 +424,8 @@ namespace BetterHud
 
         private bool TrySelectText(StarterPanelConfig config, out string text)
         {
-            text = null;
-            int index;
-
             // The integer overload excludes the upper bound, so index ranges from 0 to Length - 1.
-            index = UnityEngine.Random.Range(0, config.texts.Length);
+            int index = UnityEngine.Random.Range(0, config.texts.Length);
             Logger.LogInfo($"[StartPanel] StarterPanelRandom = true, selected index: {index}");
 
             text = config.texts[index];
